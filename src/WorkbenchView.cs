@@ -119,7 +119,7 @@ internal static class WorkbenchView
     {
       // A missing file raises an IOException and a relative folder is turned into one, so both
       // cancel the download in the catch below.
-      String folder = File.ReadAllText(preference);
+      String folder = File.ReadAllText(preference).Trim();
       if (!Path.IsPathRooted(folder))
       {
         throw new IOException();

@@ -90,9 +90,9 @@ public class Tests
     File.WriteAllText(Path.Combine(folder, "preference"), "saved");
     Run(origin, "report");
     Assert.That(messages, Is.EqualTo(new[] { "无法保存下载。请在设置中检查下载目录。", "无法保存下载。请在设置中检查下载目录。" }));
-    File.WriteAllText(Path.Combine(folder, "preference"), Path.Combine(folder, "saved"));
+    File.WriteAllText(Path.Combine(folder, "preference"), Path.Combine(folder, "saved") + "\n");
     Run(origin, "report", "report");
-    Assert.That(Directory.GetFiles(folder, "report*", SearchOption.AllDirectories).Select(Path.GetFileName), Is.EquivalentTo(new[] { "report.pdf", "report (1).pdf" }));
+    Assert.That(Directory.GetFiles(Path.Combine(folder, "saved")).Select(Path.GetFileName), Is.EquivalentTo(new[] { "report.pdf", "report (1).pdf" }));
   }
 
   // Runs the window as Program does, clicks the links half a second apart once the page shows, and
