@@ -13,6 +13,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 
 internal static class WorkbenchView
 {
@@ -22,7 +23,7 @@ internal static class WorkbenchView
   /// </summary>
   internal static async void Attach(Form owner, Uri origin, string profile, string downloadPreference, Action ready, Action<string> failed)
   {
-    Microsoft.Web.WebView2.WinForms.WebView2 view = new Microsoft.Web.WebView2.WinForms.WebView2();
+    WebView2 view = new WebView2();
     view.Dock = DockStyle.Fill;
     // The view stays hidden until the first navigation succeeds, so only the background colour
     // shows before then.
@@ -90,7 +91,7 @@ internal static class WorkbenchView
       };
       core.Navigate(origin.AbsoluteUri);
     }
-    catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+    catch (WebView2RuntimeNotFoundException)
     {
       view.Dispose();
       if (!owner.IsDisposed)
