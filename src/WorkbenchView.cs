@@ -21,7 +21,7 @@ internal static class WorkbenchView
   /// Because this is async void, callers cannot await it, and the only outcome signals are the
   /// callbacks.
   /// </summary>
-  internal static async void Attach(Form owner, Uri origin, string profile, string downloadPreference, Action ready, Action<string> failed)
+  internal static async void Attach(Form owner, Uri origin, String profile, String downloadPreference, Action ready, Action<String> failed)
   {
     WebView2 view = new WebView2();
     view.Dock = DockStyle.Fill;
@@ -114,7 +114,7 @@ internal static class WorkbenchView
     }
   }
 
-  private static void RouteDownload(Form owner, CoreWebView2DownloadStartingEventArgs args, string preference)
+  private static void RouteDownload(Form owner, CoreWebView2DownloadStartingEventArgs args, String preference)
   {
     try
     {
